@@ -1,0 +1,250 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Windows.Forms;
+using System.Diagnostics;
+using System.IO.Compression;
+
+namespace PrileVan
+{
+    public class Program
+    {
+        [STAThread]
+        private static void Main(string[] args)
+        {
+            autoupdateclass autoupdateclass = new autoupdateclass();
+
+            foreach (string arg in args)
+            {
+
+                if (arg == "force")
+                {
+                    autoupdateclass.forceau();
+                    return;
+                }
+            }
+            autoupdateclass.autoupdate();
+        }
+        public class autoupdateclass
+        {
+            public void forceau()
+            {
+                try
+                {
+                    WebClient client = new WebClient();
+
+                    string dataDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+
+                    string exe;
+
+                    try
+                    {
+                        exe = dataDir + @"\prilevan" + File.ReadAllText(dataDir + @"\prilevan\app\exe.txt");
+                    }
+                    catch
+                    {
+                        exe = dataDir + @"\prilevan" + client.DownloadString("https://updates.example/modautoupdate/exe.txt");
+                    }
+
+                    if (!System.IO.File.Exists(exe))
+                    {
+                        exe = System.IO.Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\prilevan\\app\\", "*.exe")[0];
+                    }
+
+                    string dir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+
+                    foreach (Process process in Process.GetProcessesByName(exe.Replace(dataDir + @"\prilevan\app\", "").Replace(".exe", "")))
+                    {
+                        process.Kill();
+                    }
+
+                    foreach (string file in Directory.GetFiles(dir + "\\prilevan\\app"))
+                    {
+                        File.Delete(file);
+                    }
+
+                    new WebClient().DownloadFile("https://updates.example/modautoupdate/main.zip", dir+"\\prilevan\\app\\update.zip");
+
+                    ZipFile.ExtractToDirectory(dir + "\\prilevan\\app\\update.zip", dir + "\\prilevan\\app\\");
+
+                    File.Delete(dir + "\\prilevan\\app\\update.zip");
+
+                    Directory.Delete(dir + "\\prilevan\\app\\PrileVanAutoUpdate-main\\extra", true);
+
+                    foreach (string file in Directory.GetFiles(dir+ "\\prilevan\\app\\PrileVanAutoUpdate-main\\"))
+                    {
+                        File.Move(file, dir + "\\prilevan\\app\\" + file.Replace(dir + "\\prilevan\\app\\" + "PrileVanAutoUpdate-main\\", ""));
+                    }
+
+                    Directory.Delete(dir + "\\prilevan\\app\\PrileVanAutoUpdate-main", true);
+
+                    try
+                    {
+                        exe = dataDir + @"\prilevan" + File.ReadAllText(dataDir + @"\prilevan\app\exe.txt");
+                    }
+                    catch
+                    {
+                        exe = dataDir + @"\prilevan" + client.DownloadString("https://updates.example/modautoupdate/exe.txt");
+                    }
+
+                    if (!System.IO.File.Exists(exe))
+                    {
+                        exe = System.IO.Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\prilevan\\app\\", "*.exe")[0];
+                    }
+
+                    Process.Start(exe);
+                }
+                catch(Exception ex)
+                {
+                    string tempFile = Path.GetTempPath() + "\\" + DateTime.Now.ToBinary() + "_prilevanautoupdate.error";
+                    File.WriteAllText(tempFile, ex.Message + " \n\n " + ex.Data + " \n\n " + ex.HelpLink + " \n\n " + ex.HResult + " \n\n " + ex.InnerException + " \n\n " + ex.Source + " \n\n " + ex.StackTrace + " \n\n " + ex.TargetSite + "\n\nprilevan error report");
+                    DialogResult result1 = MessageBox.Show("Something went wrong with the autoupdate \n (press abort for error, retry to retry, ignore to go to launcher)", "PrileVan AutoUpdate", MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Error);
+                    if (result1 == DialogResult.Abort)
+                    {
+                        try
+                        {
+                            Process.Start("notepad.exe", tempFile);
+                        }
+                        catch (Exception ex2)
+                        {
+                            File.WriteAllText(Path.GetTempPath() + "\\" + DateTime.Now.ToBinary() + "_prilevanautoupdate.error", ex2.Message + " \n\n " + ex2.Data + " \n\n " + ex2.HelpLink + " \n\n " + ex2.HResult + " \n\n " + ex2.InnerException + " \n\n " + ex2.Source + " \n\n " + ex2.StackTrace + " \n\n " + ex2.TargetSite + "\n\nprilevan error report");
+                        }
+                    }
+                    if (result1 == DialogResult.Retry)
+                    {
+                        try
+                        {
+                            Process.Start(System.IO.Directory.GetCurrentDirectory() + @"\" + System.IO.Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName));
+                        }
+                        catch (Exception ex2)
+                        {
+                            File.WriteAllText(Path.GetTempPath() + "\\" + DateTime.Now.ToBinary() + "_prilevanautoupdate.error", ex2.Message + " \n\n " + ex2.Data + " \n\n " + ex2.HelpLink + " \n\n " + ex2.HResult + " \n\n " + ex2.InnerException + " \n\n " + ex2.Source + " \n\n " + ex2.StackTrace + " \n\n " + ex2.TargetSite + "\n\nprilevan error report");
+                        }
+                    }
+                    if (result1 == DialogResult.Ignore)
+                    {
+                        try
+                        {
+                            Process.Start(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\prilevan\" + File.ReadAllText(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\prilevan\app\exe.txt"));
+                        }
+                        catch (Exception ex2)
+                        {
+                            File.WriteAllText(Path.GetTempPath() + "\\" + DateTime.Now.ToBinary() + "_prilevanautoupdate.error", ex2.Message + " \n\n " + ex2.Data + " \n\n " + ex2.HelpLink + " \n\n" + ex2.HResult + " \n\n " + ex2.InnerException + " \n\n " + ex2.Source + " \n\n" + ex2.StackTrace + " \n\n" + ex2.TargetSite + "\n\nprilevan error report");
+                            Process.Start(System.IO.Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\prilevan\\app\\", "*.exe")[0]);
+                        }
+
+                    }
+                }
+            }
+
+            public void autoupdate()
+            {
+                try
+                {
+
+                    WebClient client = new WebClient();
+
+                    string dataDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+
+                    string exe; try { exe = dataDir + @"\prilevan" + File.ReadAllText(dataDir + @"\prilevan\app\exe.txt"); } catch { exe = dataDir + @"\prilevan" + client.DownloadString("https://updates.example/modautoupdate/exe.txt"); }
+                    if (!System.IO.File.Exists(exe)) { exe = System.IO.Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\prilevan\\app\\", "*.exe")[0]; }
+
+                    string versionFormServer = client.DownloadString("https://updates.example/modautoupdate/version.txt");
+                    string versionCurrent = File.ReadAllText(dataDir + @"\prilevan\app\version.txt");
+
+                    int ifVersionFormServer = int.Parse(versionFormServer);
+                    int ifVersionCurrent = int.Parse(versionCurrent);
+
+                    if (ifVersionFormServer > ifVersionCurrent)
+                    {
+                        if (MessageBox.Show("There is an update available, do you want to install it?", "PrileVan AutoUpdate", MessageBoxButtons.YesNo) == DialogResult.Yes)
+                        {
+                            //downloads it
+                            string dir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+
+                            foreach (Process process in Process.GetProcessesByName(exe.Replace(dataDir + @"\prilevan\app\", "").Replace(".exe", ""))) { process.Kill(); }
+
+                            foreach (string file in Directory.GetFiles(dir + "\\prilevan\\app"))
+                            {
+                                File.Delete(file);
+                            }
+
+                            new WebClient().DownloadFile("https://updates.example/modautoupdate/main.zip", dir + "\\prilevan\\app\\update.zip");
+
+                            ZipFile.ExtractToDirectory(dir + "\\prilevan\\app\\update.zip", dir + "\\prilevan\\app\\");
+
+                            File.Delete(dir + "\\prilevan\\app\\update.zip");
+
+                            Directory.Delete(dir + "\\prilevan\\app\\PrileVanAutoUpdate-main\\extra", true);
+
+                            foreach (string file in Directory.GetFiles(dir + "\\prilevan\\app\\PrileVanAutoUpdate-main\\"))
+                            {
+                                File.Move(file, dir + "\\prilevan\\app\\" + file.Replace(dir + "\\prilevan\\app\\" + "PrileVanAutoUpdate-main\\", ""));
+                            }
+
+                            Directory.Delete(dir + "\\prilevan\\app\\PrileVanAutoUpdate-main", true);
+
+                            try { exe = dataDir + @"\prilevan" + File.ReadAllText(dataDir + @"\prilevan\app\exe.txt"); } catch { exe = dataDir + @"\prilevan" + client.DownloadString("https://updates.example/modautoupdate/exe.txt"); }
+                            if (!System.IO.File.Exists(exe)) { exe = System.IO.Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\prilevan\\app\\", "*.exe")[0]; }
+
+                            Process.Start(exe);
+                        }
+                        else
+                        {
+                            try { exe = dataDir + @"\prilevan" + File.ReadAllText(dataDir + @"\prilevan\app\exe.txt"); } catch { exe = dataDir + @"\prilevan" + client.DownloadString("https://updates.example/modautoupdate/exe.txt"); }
+                            if (!System.IO.File.Exists(exe)) { exe = System.IO.Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\prilevan\\app\\", "*.exe")[0]; }
+                            Process.Start(exe);
+                        }
+                    }
+                    else
+                    {
+                        try { exe = dataDir + @"\prilevan" + File.ReadAllText(dataDir + @"\prilevan\app\exe.txt"); } catch { exe = dataDir + @"\prilevan" + client.DownloadString("https://updates.example/modautoupdate/exe.txt"); }
+                        if (!System.IO.File.Exists(exe)) { exe = System.IO.Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\prilevan\\app\\", "*.exe")[0]; }
+                        Process.Start(exe);
+                    }
+
+                }
+                catch(Exception ex)
+                {
+                    string tempFile = Path.GetTempPath() + "\\" + DateTime.Now.ToBinary() + "_prilevanautoupdate.error";
+                    File.WriteAllText(tempFile, ex.Message + " \n\n " + ex.Data + " \n\n " + ex.HelpLink + " \n\n " + ex.HResult + " \n\n " + ex.InnerException + " \n\n " + ex.Source + " \n\n " + ex.StackTrace + " \n\n " + ex.TargetSite + "\n\nprilevan error report");
+                    DialogResult result1 = MessageBox.Show("Something went wrong with the autoupdate \n (press abort for error, retry to retry, ignore to go to launcher)", "PrileVan AutoUpdate", MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Error);
+                    if (result1 == DialogResult.Abort)
+                    {
+                        try
+                        {
+                            Process.Start("notepad.exe", tempFile);
+                        }
+                        catch(Exception ex2)
+                        {
+                            File.WriteAllText(Path.GetTempPath() + "\\" + DateTime.Now.ToBinary() + "_prilevanautoupdate.error", ex2.Message + " \n\n " + ex2.Data + " \n\n " + ex2.HelpLink + " \n\n " + ex2.HResult + " \n\n " + ex2.InnerException + " \n\n " + ex2.Source + " \n\n " + ex2.StackTrace + " \n\n " + ex2.TargetSite + "\n\nprilevan error report");
+                        }
+                    }
+                    if(result1 == DialogResult.Retry)
+                    {
+                        try
+                        {
+                            Process.Start(System.IO.Directory.GetCurrentDirectory() + @"\" + System.IO.Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName));
+                        }
+                        catch(Exception ex2)
+                        {
+                            File.WriteAllText(Path.GetTempPath() + "\\" + DateTime.Now.ToBinary() + "_prilevanautoupdate.error", ex2.Message + " \n\n " + ex2.Data + " \n\n " + ex2.HelpLink + " \n\n " + ex2.HResult + " \n\n " + ex2.InnerException + " \n\n " + ex2.Source + " \n\n " + ex2.StackTrace + " \n\n " + ex2.TargetSite + "\n\nprilevan error report");
+                        }
+                    }
+                    if(result1 == DialogResult.Ignore)
+                    {
+                        try
+                        {
+                            Process.Start(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\prilevan\" + File.ReadAllText(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\prilevan\app\exe.txt"));
+                        }
+                        catch(Exception ex2)
+                        {
+                            File.WriteAllText(Path.GetTempPath() + "\\" + DateTime.Now.ToBinary() + "_prilevanautoupdate.error", ex2.Message + " \n\n " + ex2.Data + " \n\n " + ex2.HelpLink + " \n\n" + ex2.HResult + " \n\n " + ex2.InnerException + " \n\n " + ex2.Source + " \n\n" + ex2.StackTrace + " \n\n" + ex2.TargetSite + "\n\nprilevan error report");
+                            Process.Start(System.IO.Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\prilevan\\app\\", "*.exe")[0]);
+                        }
+                    }
+                }
+            }
+        }
+    }
+}
