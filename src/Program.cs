@@ -27,6 +27,8 @@ namespace PrileVan
         }
         public class autoupdateclass
         {
+            public static string updateServer = Environment.GetEnvironmentVariable("PRILEVAN_UPDATE_URL") ?? "https://updates.example/modautoupdate/";
+
             public void forceau()
             {
                 try
@@ -43,7 +45,7 @@ namespace PrileVan
                     }
                     catch
                     {
-                        exe = dataDir + @"\prilevan" + client.DownloadString("https://updates.example/modautoupdate/exe.txt");
+                        exe = dataDir + @"\prilevan" + client.DownloadString(updateServer + "exe.txt");
                     }
 
                     if (!System.IO.File.Exists(exe))
@@ -63,7 +65,7 @@ namespace PrileVan
                         File.Delete(file);
                     }
 
-                    new WebClient().DownloadFile("https://updates.example/modautoupdate/main.zip", dir+"\\prilevan\\app\\update.zip");
+                    new WebClient().DownloadFile(updateServer + "main.zip", dir+"\\prilevan\\app\\update.zip");
 
                     ZipFile.ExtractToDirectory(dir + "\\prilevan\\app\\update.zip", dir + "\\prilevan\\app\\");
 
@@ -84,7 +86,7 @@ namespace PrileVan
                     }
                     catch
                     {
-                        exe = dataDir + @"\prilevan" + client.DownloadString("https://updates.example/modautoupdate/exe.txt");
+                        exe = dataDir + @"\prilevan" + client.DownloadString(updateServer + "exe.txt");
                     }
 
                     if (!System.IO.File.Exists(exe))
@@ -146,10 +148,10 @@ namespace PrileVan
 
                     string dataDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
-                    string exe; try { exe = dataDir + @"\prilevan" + File.ReadAllText(dataDir + @"\prilevan\app\exe.txt"); } catch { exe = dataDir + @"\prilevan" + client.DownloadString("https://updates.example/modautoupdate/exe.txt"); }
+                    string exe; try { exe = dataDir + @"\prilevan" + File.ReadAllText(dataDir + @"\prilevan\app\exe.txt"); } catch { exe = dataDir + @"\prilevan" + client.DownloadString(updateServer + "exe.txt"); }
                     if (!System.IO.File.Exists(exe)) { exe = System.IO.Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\prilevan\\app\\", "*.exe")[0]; }
 
-                    string versionFormServer = client.DownloadString("https://updates.example/modautoupdate/version.txt");
+                    string versionFormServer = client.DownloadString(updateServer + "version.txt");
                     string versionCurrent = File.ReadAllText(dataDir + @"\prilevan\app\version.txt");
 
                     int ifVersionFormServer = int.Parse(versionFormServer);
@@ -169,7 +171,7 @@ namespace PrileVan
                                 File.Delete(file);
                             }
 
-                            new WebClient().DownloadFile("https://updates.example/modautoupdate/main.zip", dir + "\\prilevan\\app\\update.zip");
+                            new WebClient().DownloadFile(updateServer + "main.zip", dir + "\\prilevan\\app\\update.zip");
 
                             ZipFile.ExtractToDirectory(dir + "\\prilevan\\app\\update.zip", dir + "\\prilevan\\app\\");
 
@@ -184,21 +186,21 @@ namespace PrileVan
 
                             Directory.Delete(dir + "\\prilevan\\app\\PrileVanAutoUpdate-main", true);
 
-                            try { exe = dataDir + @"\prilevan" + File.ReadAllText(dataDir + @"\prilevan\app\exe.txt"); } catch { exe = dataDir + @"\prilevan" + client.DownloadString("https://updates.example/modautoupdate/exe.txt"); }
+                            try { exe = dataDir + @"\prilevan" + File.ReadAllText(dataDir + @"\prilevan\app\exe.txt"); } catch { exe = dataDir + @"\prilevan" + client.DownloadString(updateServer + "exe.txt"); }
                             if (!System.IO.File.Exists(exe)) { exe = System.IO.Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\prilevan\\app\\", "*.exe")[0]; }
 
                             Process.Start(exe);
                         }
                         else
                         {
-                            try { exe = dataDir + @"\prilevan" + File.ReadAllText(dataDir + @"\prilevan\app\exe.txt"); } catch { exe = dataDir + @"\prilevan" + client.DownloadString("https://updates.example/modautoupdate/exe.txt"); }
+                            try { exe = dataDir + @"\prilevan" + File.ReadAllText(dataDir + @"\prilevan\app\exe.txt"); } catch { exe = dataDir + @"\prilevan" + client.DownloadString(updateServer + "exe.txt"); }
                             if (!System.IO.File.Exists(exe)) { exe = System.IO.Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\prilevan\\app\\", "*.exe")[0]; }
                             Process.Start(exe);
                         }
                     }
                     else
                     {
-                        try { exe = dataDir + @"\prilevan" + File.ReadAllText(dataDir + @"\prilevan\app\exe.txt"); } catch { exe = dataDir + @"\prilevan" + client.DownloadString("https://updates.example/modautoupdate/exe.txt"); }
+                        try { exe = dataDir + @"\prilevan" + File.ReadAllText(dataDir + @"\prilevan\app\exe.txt"); } catch { exe = dataDir + @"\prilevan" + client.DownloadString(updateServer + "exe.txt"); }
                         if (!System.IO.File.Exists(exe)) { exe = System.IO.Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\prilevan\\app\\", "*.exe")[0]; }
                         Process.Start(exe);
                     }
