@@ -49,7 +49,7 @@ update_declined() {
 up_to_date() { install 2; start; finished && launched && [ -f "$app/old.dat" ]; }
 forced_update() {
     install 5; cp /bin/sleep "$work/PrileVan"; "$work/PrileVan" 20 & local running=$!
-    start force; finished && installed && launched && { wait $running; [ $? = 137 ]; } 2>/dev/null
+    start force; finished && installed && launched && { wait $running; [ $? = 137 ]; }
 }
 server_exe_txt_when_local_missing() { install 2; rm "$app/exe.txt"; start; finished && launched; }
 failure_abort_prints_report() { install 1; PRILEVAN_UPDATE_URL=$server_down; start; answer Return && finished && report_printed; }
