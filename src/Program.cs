@@ -55,21 +55,22 @@ namespace PrileVan
 
                     string dir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
+                    new WebClient().DownloadFile(updateServer + "main.zip", dir+"\\prilevan\\app\\update.zip");
+
+                    ZipFile.ExtractToDirectory(dir + "\\prilevan\\app\\update.zip", dir + "\\prilevan\\app\\");
+
+                    File.Delete(dir + "\\prilevan\\app\\update.zip");
+
                     foreach (Process process in Process.GetProcessesByName(exe.Replace(dataDir + @"\prilevan\app\", "").Replace(".exe", "")))
                     {
                         process.Kill();
+                        process.WaitForExit();
                     }
 
                     foreach (string file in Directory.GetFiles(dir + "\\prilevan\\app"))
                     {
                         File.Delete(file);
                     }
-
-                    new WebClient().DownloadFile(updateServer + "main.zip", dir+"\\prilevan\\app\\update.zip");
-
-                    ZipFile.ExtractToDirectory(dir + "\\prilevan\\app\\update.zip", dir + "\\prilevan\\app\\");
-
-                    File.Delete(dir + "\\prilevan\\app\\update.zip");
 
                     Directory.Delete(dir + "\\prilevan\\app\\PrileVanAutoUpdate-main\\extra", true);
 
@@ -164,18 +165,18 @@ namespace PrileVan
                             //downloads it
                             string dir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
-                            foreach (Process process in Process.GetProcessesByName(exe.Replace(dataDir + @"\prilevan\app\", "").Replace(".exe", ""))) { process.Kill(); }
-
-                            foreach (string file in Directory.GetFiles(dir + "\\prilevan\\app"))
-                            {
-                                File.Delete(file);
-                            }
-
                             new WebClient().DownloadFile(updateServer + "main.zip", dir + "\\prilevan\\app\\update.zip");
 
                             ZipFile.ExtractToDirectory(dir + "\\prilevan\\app\\update.zip", dir + "\\prilevan\\app\\");
 
                             File.Delete(dir + "\\prilevan\\app\\update.zip");
+
+                            foreach (Process process in Process.GetProcessesByName(exe.Replace(dataDir + @"\prilevan\app\", "").Replace(".exe", ""))) { process.Kill(); process.WaitForExit(); }
+
+                            foreach (string file in Directory.GetFiles(dir + "\\prilevan\\app"))
+                            {
+                                File.Delete(file);
+                            }
 
                             Directory.Delete(dir + "\\prilevan\\app\\PrileVanAutoUpdate-main\\extra", true);
 
