@@ -117,7 +117,7 @@ namespace PrileVan
                     {
                         try
                         {
-                            Process.Start(System.IO.Directory.GetCurrentDirectory() + @"\" + System.IO.Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName));
+                            Process.Start(Application.ExecutablePath, "force");
                         }
                         catch (Exception ex2)
                         {
@@ -227,7 +227,7 @@ namespace PrileVan
                     {
                         try
                         {
-                            Process.Start(System.IO.Directory.GetCurrentDirectory() + @"\" + System.IO.Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName));
+                            Process.Start(Application.ExecutablePath);
                         }
                         catch(Exception ex2)
                         {
