@@ -46,9 +46,7 @@ kept() { [ "$(cat "$app/version.txt")" = 1 ] && [ -f "$app/PrileVan.exe" ] && [ 
 report_printed() { local r; r=$(ls "$TMPDIR"/*_prilevanautoupdate.error) && printed "$(head -1 "$r")"; }
 
 update_on_consent() { install 1; start; answer Return && finished && installed && launched; }
-update_declined() {
-    install 1; start; answer Tab Return && finished && launched && kept
-}
+update_declined() { install 1; start; answer Tab Return && finished && launched && kept; }
 up_to_date() { install 2; start; finished && launched && [ -f "$app/old.dat" ]; }
 forced_update() {
     install 5; cp /bin/sleep "$work/PrileVan"; "$work/PrileVan" 20 & local running=$!
