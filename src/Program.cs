@@ -152,13 +152,13 @@ namespace PrileVan
                     string exe; try { exe = dataDir + @"\prilevan" + File.ReadAllText(dataDir + @"\prilevan\app\exe.txt"); } catch { exe = dataDir + @"\prilevan" + client.DownloadString(updateServer + "exe.txt"); }
                     if (!System.IO.File.Exists(exe)) { exe = System.IO.Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\prilevan\\app\\", "*.exe")[0]; }
 
-                    string versionFormServer = client.DownloadString(updateServer + "version.txt");
+                    string versionFromServer = client.DownloadString(updateServer + "version.txt");
                     string versionCurrent = File.ReadAllText(dataDir + @"\prilevan\app\version.txt");
 
-                    int ifVersionFormServer = int.Parse(versionFormServer);
-                    int ifVersionCurrent = int.Parse(versionCurrent);
+                    int intVersionFromServer = int.Parse(versionFromServer);
+                    int intVersionCurrent = int.Parse(versionCurrent);
 
-                    if (ifVersionFormServer > ifVersionCurrent)
+                    if (intVersionFromServer > intVersionCurrent)
                     {
                         if (MessageBox.Show("There is an update available, do you want to install it?", "PrileVan AutoUpdate", MessageBoxButtons.YesNo) == DialogResult.Yes)
                         {
